@@ -49,6 +49,7 @@ namespace HideMe {
 					dns2 = auth_data[4];
 					sessID = auth_data[5];
 					publicIP = result.RemoteEndPoint.Address.ToString();
+					connected = true;
 				}
 			}
 		}
@@ -87,7 +88,7 @@ namespace HideMe {
 		}
 
 		void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-			if ((e.Result as UdpClient) == udp) OpenTunnel();
+			if ((e.Result as UdpClient) == udp && connected) OpenTunnel();
 		}
 
 		void worker_DoWork(object sender, DoWorkEventArgs e) {
@@ -116,6 +117,11 @@ namespace HideMe {
                     hosts.Add(host_ip.ToString());
                 }
             }
+		}
+
+		public void Stop() {
+			if (udp != null) udp.Close();
+			if (tun != null) tun.Close();
 		}
 
 		private void OpenTunnel() {

@@ -35,6 +35,10 @@ namespace HideMe {
 			return statusView.isVpnRunning();
 		}
 
+		public void startVpn() {
+			statusView.startVpn();
+		}
+
 		public void stopVpn() {
 			statusView.stopVpn();
 		}

@@ -1,0 +1,14 @@
+using System;
+using System.Configuration;
+
+namespace HideMe {
+	public class Account {
+		public static String LoadCountry() {
+			return ConfigurationManager.AppSettings["country"];
+		}
+
+		public static String LoadCloud() {
+			return ConfigurationManager.AppSettings["cloud"];
+		}
+	}
+}
