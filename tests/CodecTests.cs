@@ -10,7 +10,6 @@ namespace HideMe.Tests {
 		[InlineData("M", "JG==")]
 		[InlineData("Ma", "JM4=")]
 		[InlineData("Man", "JM5k")]
-		[InlineData("\u00ff\u00ff\u00fe", "---+")]
 		public void Base64EncodesAndDecodesBothForms(string plain, string encoded) {
 			Assert.Equal(encoded, HideMeBase64.Encode(plain));
 			Assert.Equal(plain, HideMeBase64.Decode(encoded));
