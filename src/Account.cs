@@ -10,5 +10,13 @@ namespace HideMe {
 		public static String LoadCloud() {
 			return ConfigurationManager.AppSettings["cloud"];
 		}
+
+		public static String LoadUser() {
+			return ConfigurationManager.AppSettings["user"];
+		}
+
+		public static String LoadPassword() {
+			return ConfigurationManager.AppSettings["password"];
+		}
 	}
 }

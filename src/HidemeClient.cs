@@ -18,6 +18,7 @@ namespace HideMe {
 		private List<String> hosts = null;
 		private FileStream tun;
 		private UdpClient udp = null;
+		private List<UdpClient> udpclients = new List<UdpClient>();
 
 		private int[] ports = { 22, 58, 9000, 9001, 9002, 9003, 9004, 9005 };
 
@@ -38,7 +39,6 @@ namespace HideMe {
 		private void setUdpClient(UdpClient arg, UdpReceiveResult result) {
 			lock (lock_udpclients) {
 				if (udp == null) {
-					udp = arg;
 					string[] auth_data = HideMeBase64.Decode(Encoding.ASCII.GetString(result.Buffer)).Split(' ');
 					if (!auth_data[1].Equals("OK")) {
 						this.connected = false;
@@ -49,6 +49,7 @@ namespace HideMe {
 					dns2 = auth_data[4];
 					sessID = auth_data[5];
 					publicIP = result.RemoteEndPoint.Address.ToString();
+					udp = arg;
 					connected = true;
 				}
 			}
@@ -72,8 +73,9 @@ namespace HideMe {
 					try {
 						IPAddress serverAddr = IPAddress.Parse(IP);
 						UdpClient udpTemp = new UdpClient();
+						udpclients.Add(udpTemp);
 						udpTemp.Connect(serverAddr, port);
-						string auth_msg = "AUTH example_user example_password " + IP + " ";
+						string auth_msg = "AUTH " + Account.LoadUser() + " " + Account.LoadPassword() + " " + IP + " ";
 						byte[] bytes_auth_msg = Encoding.ASCII.GetBytes(HideMeBase64.Encode(auth_msg));
 						udpTemp.Send(bytes_auth_msg, bytes_auth_msg.Length);
 						
@@ -88,7 +90,10 @@ namespace HideMe {
 		}
 
 		void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-			if ((e.Result as UdpClient) == udp && connected) OpenTunnel();
+			if (e.Error == null && (e.Result as UdpClient) == udp && connected) {
+				foreach (UdpClient other in udpclients) if (other != udp) other.Close();
+				OpenTunnel();
+			}
 		}
 
 		void worker_DoWork(object sender, DoWorkEventArgs e) {
@@ -121,6 +126,7 @@ namespace HideMe {
 
 		public void Stop() {
 			if (udp != null) udp.Close();
+			foreach (UdpClient udpTemp in udpclients) udpTemp.Close();
 			if (tun != null) tun.Close();
 		}
 
@@ -132,7 +138,7 @@ namespace HideMe {
 				thdTun.Start();
 				thdUdp.Start();
 			}
-			catch (Exception) { }
+			catch (Exception) { connected = false; }
 		}
 		
 		private void ReadTap() {

@@ -44,6 +44,7 @@ namespace HideMe.Tests {
 					Assert.Equal("Disconnect", button.Text);
 					Assert.Equal("Country: nl\nVPN is on", status.Text);
 					Assert.True(Ping(60));
+					Assert.Equal(1, ConnectedUdpSockets());
 
 					button.PerformClick();
 					Assert.Equal("Connect", button.Text);
@@ -62,28 +63,44 @@ namespace HideMe.Tests {
 		}
 
 		[Fact]
-		public void RefusedLoginOpensNoTunnel() {
-			Process server = StartServer("other_user");
+		public void RefusedLoginOpensNoTunnelUntilAnotherServerAccepts() {
+			// Only 127.0.0.2 is served at first, and it refuses; the others' ports are closed.
+			Process refusing = StartServer("other_user", "127.0.0.2"), server = null;
 			try {
 				using (AppForm form = new AppForm()) {
 					form.Show();
-					form.Controls.OfType<Button>().Single().PerformClick();
+					Button button = form.Controls.OfType<Button>().Single();
+					button.PerformClick();
 					Assert.False(Ping(30));
 					string adapter = Tap.HumanName(Tap.GetDeviceGuid());
 					Assert.DoesNotContain(NetworkInterface.GetAllNetworkInterfaces(), n => n.Name == adapter);
+
+					// Disconnect and connect again: 127.0.0.2 still refuses first, the others accept.
+					server = StartServer("example_user", "127.0.0.3 127.0.0.4");
+					button.PerformClick();
+					button.PerformClick();
+					Assert.True(Ping(60));
 				}
 			}
-			finally { server.Kill(); }
+			finally {
+				refusing.Kill();
+				if (server != null) server.Kill();
+			}
 		}
 
-		static Process StartServer(string user) {
+		static Process StartServer(string user, string hosts = "127.0.0.2 127.0.0.3 127.0.0.4") {
 			string exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "VpnServer.exe");
-			ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + user + " example_password 127.0.0.2 127.0.0.3 127.0.0.4");
+			ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + user + " example_password " + hosts);
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
 			Process server = Process.Start(info);
 			Assert.Equal("serving", server.StandardOutput.ReadLine());
 			return server;
+		}
+
+		// The namespace's UDP sockets that are connected to a peer: those HidemeClient keeps open.
+		static int ConnectedUdpSockets() {
+			return File.ReadAllLines("/proc/net/udp").Skip(1).Count(line => line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries)[2] != "00000000:0000");
 		}
 
 		// Pings the tunnel's gateway for some seconds, keeping the window's messages going, until it answers.
