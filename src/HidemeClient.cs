@@ -125,7 +125,6 @@ namespace HideMe {
 		}
 
 		public void Stop() {
-			if (udp != null) udp.Close();
 			foreach (UdpClient udpTemp in udpclients) udpTemp.Close();
 			if (tun != null) tun.Close();
 		}
