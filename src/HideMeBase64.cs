@@ -43,7 +43,7 @@ namespace HideMe {
 		}
 
 		public static void Encode(byte[] buff, int bufflen, byte[] dest, ref int destlen) {
-			byte pad = 61;
+			byte pad = (byte)padchar;
 			byte[] cs = Encoding.ASCII.GetBytes(codeString);
 			int i = 0;
 			destlen = 0;
@@ -100,7 +100,7 @@ namespace HideMe {
 
 		public static void Decode(byte[] b64, int b64len, byte[] buff, ref int bufflen) {
 
-			byte a, b, c, d, pad = 61;
+			byte a, b, c, d, pad = (byte)padchar;
 			byte[] cs = Encoding.ASCII.GetBytes(codeString);
 			int i = 0, idx_1, idx_2, idx_3, idx_4;
 			bufflen = 0;

@@ -142,7 +142,7 @@ namespace HideMe {
 		
 		private void ReadTap() {
 			int BuflMax = 10240; byte[] pBuff = new byte[BuflMax]; int Read_len = 0;
-			byte[] session = System.Text.Encoding.ASCII.GetBytes(sessID.ToCharArray());
+			byte[] session = Encoding.ASCII.GetBytes(sessID);
 		
 			byte[] packet = new byte[BuflMax];
 			byte[] send_data = new byte[BuflMax];
@@ -154,7 +154,7 @@ namespace HideMe {
 					Cipher.cipher(pBuff, Read_len, session);
 					
 					String tmp_str = "DATA " + privateIP + " " + Read_len + " ";
-					byte[] bytes = Encoding.ASCII.GetBytes(tmp_str.ToCharArray());
+					byte[] bytes = Encoding.ASCII.GetBytes(tmp_str);
 					Buffer.BlockCopy(bytes, 0, packet, 0, bytes.Length);
 					Buffer.BlockCopy(pBuff, 0, packet, bytes.Length, Read_len);
 					HideMeBase64.Encode(packet, bytes.Length + Read_len, send_data, ref b64_encode_len);
@@ -172,7 +172,7 @@ namespace HideMe {
 			byte[] tmp = new byte[10]; int tmp_start_idx = 0; int tmp_end_idx = 0;
 			byte[] decode_data = new byte[BuflMax]; int decoded_data_len = 0; int def_start_idx = 0;
 			
-			byte[] session = System.Text.Encoding.ASCII.GetBytes(sessID.ToCharArray());
+			byte[] session = Encoding.ASCII.GetBytes(sessID);
 
 			while (true) {
 				try {
@@ -183,13 +183,13 @@ namespace HideMe {
 					while (pBuff[i++] != ' ') { }
 					tmp_end_idx = i - 1;
 					Buffer.BlockCopy(pBuff, 0, tmp, 0, tmp_end_idx);
-					String str = new string(System.Text.Encoding.ASCII.GetChars(tmp, 0, tmp_end_idx));
+					String str = new string(Encoding.ASCII.GetChars(tmp, 0, tmp_end_idx));
 					if (str.Equals("BYE")) { continue; }
 						
 					if (str.Equals("DATA")) {
 						tmp_start_idx = i;
 						while (pBuff[i++] != ' ') { }
-						decoded_data_len = int.Parse(new string(System.Text.Encoding.ASCII.GetChars(pBuff, tmp_end_idx + 1, i - tmp_start_idx)));
+						decoded_data_len = int.Parse(new string(Encoding.ASCII.GetChars(pBuff, tmp_end_idx + 1, i - tmp_start_idx)));
 						def_start_idx = i;
 						Buffer.BlockCopy(pBuff, def_start_idx, decode_data, 0, decoded_data_len);
 						Cipher.cipher(decode_data, decoded_data_len, session);

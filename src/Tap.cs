@@ -115,14 +115,13 @@ namespace HideMe {
 			foreach (byte s in IPAddress.Parse(privateIP).GetAddressBytes()) {
 				tmp = tmp << 8 | s;
 			}
-			int ip = 0; 
-			ip = IPAddress.HostToNetworkOrder(tmp);
+			int ip = IPAddress.HostToNetworkOrder(tmp);
 			Marshal.WriteInt32(ipAddr, 0, ip);
 			Marshal.WriteInt32(ipAddr, 4, 0);
 			Marshal.WriteInt32(ipAddr, 8, 0);
 			DeviceIoControl(adapterHandle, TAP_CONTROL_CODE(10, METHOD_BUFFERED), ipAddr, 12, ipAddr, 12, out bytes_returned, IntPtr.Zero);
 
-			FileStream fs = new System.IO.FileStream(adapterHandle, FileAccess.ReadWrite, true, 10000, true);
+			FileStream fs = new FileStream(adapterHandle, FileAccess.ReadWrite, true, 10000, true);
 
 			string human_name = HumanName(dev_guid);
 
@@ -137,8 +136,7 @@ namespace HideMe {
 			Process p = Process.Start(netsh);
 			p.WaitForExit();
 
-			uint tap_if_index = 0;
-			tap_if_index = GetTapIfIndex(dev_guid);
+			uint tap_if_index = GetTapIfIndex(dev_guid);
 
 			tmp = 0;
 			foreach (byte s in IPAddress.Parse(publicIP).GetAddressBytes()) {
