@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Linq;
 
 namespace HideMe {
 	public class HideMeBase64 {

@@ -1,15 +1,11 @@
 using System;
-using Microsoft.Win32;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Net.Http;
 using System.Threading;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using System.Text;
-using System.Linq;
-using System.Windows.Forms;
 using System.ComponentModel;
 
 namespace HideMe {

@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Net;
 using System.IO;
-using Microsoft.Win32.SafeHandles;
 using System.Diagnostics;
 
 namespace HideMe {
