@@ -149,8 +149,8 @@ namespace HideMe {
 					if (Read_len <= 0) break;
 					Cipher.cipher(pBuff, Read_len, session);
 					
-					String tmp_str = "DATA " + privateIP + " " + Read_len + " ";
-					byte[] bytes = Encoding.ASCII.GetBytes(tmp_str);
+					String header = "DATA " + privateIP + " " + Read_len + " ";
+					byte[] bytes = Encoding.ASCII.GetBytes(header);
 					Buffer.BlockCopy(bytes, 0, packet, 0, bytes.Length);
 					Buffer.BlockCopy(pBuff, 0, packet, bytes.Length, Read_len);
 					HideMeBase64.Encode(packet, bytes.Length + Read_len, send_data, ref b64_encode_len);
@@ -165,8 +165,8 @@ namespace HideMe {
 			int BuflMax = 10240;
 			byte[] pBuff = new byte[BuflMax]; int Read_len = 0;
 			
-			byte[] tmp = new byte[10]; int tmp_start_idx = 0; int tmp_end_idx = 0;
-			byte[] decode_data = new byte[BuflMax]; int decoded_data_len = 0; int def_start_idx = 0;
+			byte[] command = new byte[10]; int len_start_idx = 0; int command_len = 0;
+			byte[] decode_data = new byte[BuflMax]; int decoded_data_len = 0; int data_start_idx = 0;
 			
 			byte[] session = Encoding.ASCII.GetBytes(sessID);
 
@@ -177,17 +177,17 @@ namespace HideMe {
 					HideMeBase64.Decode(rec, rec.Length, pBuff, ref Read_len);
 					int i = 0;
 					while (pBuff[i++] != ' ') { }
-					tmp_end_idx = i - 1;
-					Buffer.BlockCopy(pBuff, 0, tmp, 0, tmp_end_idx);
-					String str = new string(Encoding.ASCII.GetChars(tmp, 0, tmp_end_idx));
+					command_len = i - 1;
+					Buffer.BlockCopy(pBuff, 0, command, 0, command_len);
+					String str = new string(Encoding.ASCII.GetChars(command, 0, command_len));
 					if (str.Equals("BYE")) { continue; }
 						
 					if (str.Equals("DATA")) {
-						tmp_start_idx = i;
+						len_start_idx = i;
 						while (pBuff[i++] != ' ') { }
-						decoded_data_len = int.Parse(new string(Encoding.ASCII.GetChars(pBuff, tmp_end_idx + 1, i - tmp_start_idx)));
-						def_start_idx = i;
-						Buffer.BlockCopy(pBuff, def_start_idx, decode_data, 0, decoded_data_len);
+						decoded_data_len = int.Parse(new string(Encoding.ASCII.GetChars(pBuff, command_len + 1, i - len_start_idx)));
+						data_start_idx = i;
+						Buffer.BlockCopy(pBuff, data_start_idx, decode_data, 0, decoded_data_len);
 						Cipher.cipher(decode_data, decoded_data_len, session);
 						tun.WriteAsync(decode_data, 0, decoded_data_len);
 					} 

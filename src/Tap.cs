@@ -80,8 +80,8 @@ namespace HideMe {
 			string devGuid = "";
 			foreach (string strSubKeyName in strSubKeyNames) {
 				RegistryKey rkdevKeys = rkAdapterKeys.OpenSubKey(strSubKeyName);
-				object componentInstanceId = rkdevKeys.GetValue("ComponentId");
-				if (componentInstanceId != null && componentInstanceId.ToString() == "tap0901") {
+				object componentId = rkdevKeys.GetValue("ComponentId");
+				if (componentId != null && componentId.ToString() == "tap0901") {
 					object NetCfgInstanceId = rkdevKeys.GetValue("NetCfgInstanceId");
 					devGuid = NetCfgInstanceId.ToString();
 					break;
