@@ -64,6 +64,7 @@ namespace HideMe {
 				var randomIndex = rd.Next(0, hosts.Count);
 				hosts.RemoveAt(randomIndex);
 			}
+			string user = Account.LoadUser(), password = Account.LoadPassword();
 			foreach (string IP in hosts) {
 				foreach (int port in ports) {
 					try {
@@ -71,7 +72,7 @@ namespace HideMe {
 						UdpClient udpTemp = new UdpClient();
 						udpclients.Add(udpTemp);
 						udpTemp.Connect(serverAddr, port);
-						string auth_msg = "AUTH " + Account.LoadUser() + " " + Account.LoadPassword() + " " + IP + " ";
+						string auth_msg = "AUTH " + user + " " + password + " " + IP + " ";
 						byte[] bytes_auth_msg = Encoding.ASCII.GetBytes(HideMeBase64.Encode(auth_msg));
 						udpTemp.Send(bytes_auth_msg, bytes_auth_msg.Length);
 						
